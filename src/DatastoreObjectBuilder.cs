@@ -54,6 +54,8 @@ public class DatastoreObjectBuilder<TDomain> : DatastoreObjectBuilder, IDatastor
 	}
 
 
+	public T GetDefaultGeneric<T>() => default;
+
 	public object GetDefault(Type t) {
 		// Resolves a public method by name through reflection. If it is not found, the result is
 		// null.
@@ -155,7 +157,7 @@ public class DatastoreObjectBuilder<TDomain> : DatastoreObjectBuilder, IDatastor
 		return (string) key.Key == null;
 	}
 
-	public void SetDomainKey(TDomain obj, Google.Cloud.Datastore.V1.Key key, bool overwriteDomainKey = true) {
+	public void SetDomainKey(TDomain obj, Google.Cloud.Datastore.V1.Key key, bool populateKeyFinalId = true) {
 		if (key == null) {
 			return;
 		}
@@ -165,7 +167,7 @@ public class DatastoreObjectBuilder<TDomain> : DatastoreObjectBuilder, IDatastor
 		var domainKey = BuildDomainKey(key, KindKeyInformation.KeyType);
 		// Sets the key when the current value is null or matches the type's default, or whenever
 		// overwrite is requested.
-		if ((ai.Get(obj)?.Equals(GetDefault(KindKeyInformation.KeyType)) ?? true) || overwriteDomainKey) {
+		if ((ai.Get(obj)?.Equals(GetDefault(KindKeyInformation.KeyType)) ?? true) || populateKeyFinalId) {
 			ai.Set(obj, domainKey);
 		}
 	}
@@ -379,7 +381,7 @@ public class DatastoreObjectBuilder<TDomain> : DatastoreObjectBuilder, IDatastor
 	///     Create a Google.Datastore.Filter out of a TDomain
 	/// </summary>
 	public Google.Cloud.Datastore.V1.Filter BuildFilterByObject(Google.Cloud.Datastore.V1.DatastoreDb db, object obj, bool includeEmptyValueTypesAsFilter = false) {
-		// Defaults to false here, so value-type defaults such as 0 or false still become filters.
+		// Defaults to false here, so value-type defaults such as 0 or false become no filter.
 		var filters = GetFiltersByObject(db, obj, typeof(TDomain), null, includeEmptyValueTypesAsFilter);
 		if(filters.Count == 0) {
 			return null;
@@ -392,7 +394,7 @@ public class DatastoreObjectBuilder<TDomain> : DatastoreObjectBuilder, IDatastor
 	/// </summary>
 	private Dictionary<string, Google.Cloud.Datastore.V1.Value> GetFiltersByObject(
 		Google.Cloud.Datastore.V1.DatastoreDb db, object obj, Type objType, string keyPrefix = null,
-		bool includeEmptyValueTypesAsFilter = true) {
+		bool includeEmptyValueTypesAsFilter = false) {
 		var result = new Dictionary<string, Google.Cloud.Datastore.V1.Value>();
 		var classMetadata = _typesMetadataLoader.GetTypeMetadata(objType);
 
@@ -405,9 +407,9 @@ public class DatastoreObjectBuilder<TDomain> : DatastoreObjectBuilder, IDatastor
 			var value = prop.GetGetMethod().Invoke(obj, null);
 			var isNull = value == null;
 
-			// When set, a property equal to its type's default counts as absent and produces no
+			// Unless set, a property equal to its type's default counts as absent and produces no
 			// filter.
-			if (includeEmptyValueTypesAsFilter && !isNull && propInfo.Value.Type.IsValueType) {
+			if (!includeEmptyValueTypesAsFilter && !isNull && propInfo.Value.Type.IsValueType) {
 				isNull = value.Equals(Activator.CreateInstance(propInfo.Value.Type));
 			}
 

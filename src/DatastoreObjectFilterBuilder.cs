@@ -18,8 +18,7 @@ public class DatastoreObjectFilterBuilder<TDomain> : IDatastoreObjectFilterBuild
 
 	/// <inheritdoc />
 	public Google.Cloud.Datastore.V1.Filter BuildFilterByObject(object obj, bool includeEmptyValueTypesAsFilter = false) {
-		// Unlike the builder's default, this treats value-type defaults as absent unless told
-		// otherwise.
+		// Value-type defaults count as absent unless told otherwise.
 		return _objectBuilder.BuildFilterByObject(_db, obj, includeEmptyValueTypesAsFilter);
 	}
 }

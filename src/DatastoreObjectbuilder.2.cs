@@ -6,6 +6,8 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Linq.Expressions;
 using System.Reflection;
+using Type = System.Type;
+using Value = Google.Cloud.Datastore.V1.Value;
 
 namespace Galtelix.Orm.Datastore
 {
@@ -298,8 +300,8 @@ namespace Galtelix.Orm.Datastore
           foreach (var p in typeMetadata.PropertiesInfo)
           {
             var value = p.Value.Get(obj);
-            bool isExcludeFromIndex = IsExcludeColumnFromIndex(p.Value.CustomAttributes);
-            v.EntityValue.Properties.Add(p.Key, CreateValueFromObject(value, isExcludeFromIndex)); 
+            bool isPropertyExcludeFromIndex = IsExcludeColumnFromIndex(p.Value.CustomAttributes);
+            v.EntityValue.Properties.Add(p.Key, CreateValueFromObject(value, isPropertyExcludeFromIndex)); 
           }
         }
       }

@@ -9,7 +9,7 @@ namespace Galtelix.Orm.Datastore.Repository
     /// Base for typed repositories; every call forwards to one shared IDatastoreRepository, with
     /// TKey fixing the key type callers pass.
     /// </summary>
-    public abstract class DatastoreRepository<TDomain, TKey> where TDomain : class, IDomainModel where TKey : class, IKey
+    public abstract class DatastoreRepository<TDomain, TKey> : IDatastoreRepository<TDomain, TKey> where TDomain : class, IDomainModel where TKey : class, IKey
     {
         private readonly IDatastoreRepository _repository;
 
