@@ -49,7 +49,7 @@ public class MappingTests {
 		Assert.True(entity.Properties["Notes"].ExcludeFromIndexes);
 		Assert.False(entity.Properties["Text"].ExcludeFromIndexes);
 		Assert.False(entity.Properties.ContainsKey("Id"));
-		Assert.ThrowsAny<ArgumentException>(() => new DatastoreObjectBuilder<NoKey>());
+		Assert.Throws<ArgumentException>(() => new DatastoreObjectBuilder<NoKey>());
 	}
 
 	[Fact]

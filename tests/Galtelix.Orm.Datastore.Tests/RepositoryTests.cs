@@ -70,7 +70,7 @@ public class RepositoryTests {
 		await repository.InsertAsync(customer);
 
 		Assert.Equal("Ann", (await repository.GetByIdAsync<Customer>(customer.Id)).Name);
-		Assert.ThrowsAny<Exception>(() => DatastoreConnectionFactory.Create("{ not json", "p"));
+		Assert.Throws<InvalidOperationException>(() => DatastoreConnectionFactory.Create("{ not json", "p"));
 	}
 
 	[Fact]
