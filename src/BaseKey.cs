@@ -44,7 +44,7 @@ public abstract class BaseKey: IKey {
 	public ICollection<IKey>? AncestorPath { get; protected set; }
 
 	/// <summary>
-	/// Only an empty path counts as root; a null path gives false.
+	/// A key with no parents, whether its path is empty or null, is a root key.
 	/// </summary>
-	public virtual bool IsRootKey => AncestorPath?.Count == 0;
+	public virtual bool IsRootKey => (AncestorPath?.Count ?? 0) == 0;
 }

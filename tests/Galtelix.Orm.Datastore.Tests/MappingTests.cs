@@ -94,6 +94,8 @@ public class MappingTests {
 		Assert.Throws<ArgumentNullException>(() => (long) (LongKey) null);
 		Assert.Null((StringKey) " ");
 		Assert.Equal("n", ((StringKey) "n").Key);
+		Assert.True(LongKey.Get(5).IsRootKey);
+		Assert.False(LongKey.Get(5, "Order", LongKey.Get(1, "Customer")).IsRootKey);
 	}
 
 	[Fact]
@@ -106,6 +108,9 @@ public class MappingTests {
 		var entity = products.BuildEntity(Db, new Product { Id = 42, Name = "pen", Stock = 3 });
 		var product = products.BuildDomainObject(entity);
 		Assert.Equal((42L, "pen", 3), (product.Id, product.Name, product.Stock));
+		var child = products.BuildEntity(Db, new Product { Name = "pen" });
+		child.Key = new KeyFactory(Db.CreateKeyFactory("Shed").CreateKey(900), "Product").CreateKey(901);
+		Assert.Equal((901L, 901L), (products.BuildDomainObject(child).Id, products.GetDomainKey(child.Key)));
 		var sku = skus.BuildDomainObject(skus.BuildEntity(Db, new Sku { Code = "A-1", Name = "pen" }));
 		Assert.Equal(("A-1", "pen"), (sku.Code, sku.Name));
 		Assert.Equal("A-1", skus.GetDomainKey(skus.BuildKey(Db, "A-1")));
