@@ -236,7 +236,7 @@ public class DatastoreObjectBuilder<TDomain> : DatastoreObjectBuilder, IDatastor
 		}else if(t == typeof(bool)) {
 			result.BooleanValue = (bool) obj;
 		}else if(t == typeof(DateTime)) {
-			result.TimestampValue = ((DateTime) obj).ToTimestamp();
+			result.TimestampValue = ((DateTime) obj).ToUniversalTime().ToTimestamp();
 		}else if(t.IsEnum) {
 			// Enums are stored through an int cast, so only int-based enums convert.
 			result.IntegerValue = (int) obj;
@@ -421,9 +421,8 @@ public class DatastoreObjectBuilder<TDomain> : DatastoreObjectBuilder, IDatastor
 
 			//Recurse that ant
 			if (propInfo.Value.Type.GetInterfaces().Contains(typeof(IDomainModel))) {
-				// Nested domain models add filters with the nested property name only, so a prefix
-				// is applied just one level deep.
-				foreach (var v in GetFiltersByObject(db, value, propInfo.Value.Type, propInfo.Key,
+				// Nested domain models add filters under the full dotted path, e.g. Address.Country.Name.
+				foreach (var v in GetFiltersByObject(db, value, propInfo.Value.Type, keyPrefix == null ? propInfo.Key : $"{keyPrefix}.{propInfo.Key}",
 				                                     includeEmptyValueTypesAsFilter)) {
 					result.Add(v.Key, v.Value);
 				}

@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Linq;
 using Galtelix.Orm.Datastore;
 
 /// <summary>
@@ -30,7 +31,7 @@ public class LongKey : BaseKey {
 	/// </summary>
 	public static implicit operator long(LongKey key) => key?.Key == null ? throw new ArgumentNullException(nameof(key)) : (long) key.Key;
 
-	public static bool operator == (LongKey left, string right) => Equals((string) left.Key, right);
+	public static bool operator == (LongKey left, string right) => Equals(left?.Key?.ToString(), right);
 
 	public static bool operator != (LongKey left, string right) => !(left == right);
 
@@ -45,9 +46,8 @@ public class LongKey : BaseKey {
 		if(ReferenceEquals(this, other)) {
 			return true;
 		}
-		// Ancestors are compared only by count, so two keys with different parents of the same
-		// depth are equal. A null kind equals an empty kind.
-		return Equals(Key, other.Key) && string.Equals(Kind ??string.Empty, other.Kind??string.Empty) && AncestorPath?.Count == other.AncestorPath?.Count;
+		// Ancestors are compared key by key, and a null kind equals an empty kind.
+		return Equals(Key, other.Key) && string.Equals(Kind ??string.Empty, other.Kind??string.Empty) && AncestorPath?.Count == other.AncestorPath?.Count && (AncestorPath == null || AncestorPath.SequenceEqual(other.AncestorPath));
 	}
 
 	public override bool Equals(object? obj) {
@@ -62,8 +62,8 @@ public class LongKey : BaseKey {
 		return obj.GetType() == this.GetType() && Equals((LongKey) obj);
 	}
 	/// <summary>
-	/// Hashes the ancestor collection by reference, so equal keys with separate path lists can hash
-	/// differently.
+	/// Hashes the ancestor count, not the collection, so equal keys with separate path lists hash
+	/// alike.
 	/// </summary>
-	public override int GetHashCode() => HashCode.Combine(Key?.GetHashCode() ?? -32764, Kind?.GetHashCode() ?? 984445, AncestorPath?.GetHashCode() ?? 297) ^ 8752;
+	public override int GetHashCode() => HashCode.Combine(Key?.GetHashCode() ?? -32764, (Kind ?? string.Empty).GetHashCode(), AncestorPath?.Count ?? 297) ^ 8752;
 }

@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Linq;
 using Galtelix.Orm.Datastore;
 
 /// <summary>
@@ -36,7 +37,7 @@ public class StringKey : BaseKey, IEquatable<StringKey> {
 	/// </summary>
 	public static implicit operator string(StringKey key) => key?.Key as string;
 
-	public static bool operator == (StringKey left, string right) => Equals((string) left.Key, right);
+	public static bool operator == (StringKey left, string right) => Equals((string) left?.Key, right);
 
 	public static bool operator != (StringKey left, string right) => !(left == right);
 
@@ -51,9 +52,9 @@ public class StringKey : BaseKey, IEquatable<StringKey> {
 		if(ReferenceEquals(this, other)) {
 			return true;
 		}
-		// Ancestors are compared only by count, and a null kind equals an empty kind.
+		// Ancestors are compared key by key, and a null kind equals an empty kind.
 		return Equals(Key, other.Key) && string.Equals(Kind ?? string.Empty, other.Kind ?? string.Empty)
-		                              && AncestorPath?.Count == other.AncestorPath?.Count;
+		                              && AncestorPath?.Count == other.AncestorPath?.Count && (AncestorPath == null || AncestorPath.SequenceEqual(other.AncestorPath));
 	}
 
 	public override bool Equals(object? obj) {
@@ -68,9 +69,9 @@ public class StringKey : BaseKey, IEquatable<StringKey> {
 		return obj.GetType() == this.GetType() && Equals((StringKey) obj);
 	}
 	/// <summary>
-	/// Hashes the ancestor collection by reference, so equal keys may still get different hash
-	/// codes.
+	/// Hashes the ancestor count, not the collection, so equal keys with separate path lists hash
+	/// alike.
 	/// </summary>
-	public override int GetHashCode() => HashCode.Combine(Key?.GetHashCode() ?? -189, Kind?.GetHashCode() ?? -87362, AncestorPath?.GetHashCode() ?? 297) ^ 2716;
+	public override int GetHashCode() => HashCode.Combine(Key?.GetHashCode() ?? -189, (Kind ?? string.Empty).GetHashCode(), AncestorPath?.Count ?? 297) ^ 2716;
 
 }

@@ -38,6 +38,9 @@ public class MappingTests {
 		Assert.Equal(written.Owner, read.Owner);
 		Assert.Equal(written.Label, read.Label);
 		Assert.Equal("long", read.Notes);
+		var local = new Everything { When = new DateTime(2024, 5, 6, 7, 8, 9, DateTimeKind.Local) };
+		await repository.InsertAsync(local);
+		Assert.Equal(local.When.ToUniversalTime(), (await repository.GetByIdAsync<Everything>(local.Id)).When);
 	}
 
 	[Fact]
@@ -74,6 +77,11 @@ public class MappingTests {
 		Assert.Equal(longKey, readBack);
 		Assert.Equal(new object[] { 1L, "b" }, readBack.AncestorPath.Select(p => p.Key));
 		Assert.Equal(stringKey, builder.BuildDomainKey(builder.BuildKey(Db, stringKey), typeof(StringKey)));
+		Assert.NotEqual(LongKey.Get(3, "Order", LongKey.Get(2, "Customer")), LongKey.Get(3, "Order", LongKey.Get(1, "Customer")));
+		Assert.NotEqual(StringKey.Get("s", "Tag", LongKey.Get(2, "Customer")), stringKey);
+		Assert.Contains(readBack, new HashSet<LongKey> { longKey, LongKey.Get(4) });
+		Assert.Contains(LongKey.Get(4, ""), new HashSet<LongKey> { longKey, LongKey.Get(4) });
+		Assert.Contains(StringKey.Get("s", "Tag", LongKey.Get(1, "Customer")), new HashSet<StringKey> { stringKey });
 	}
 
 	[Fact]
@@ -94,6 +102,8 @@ public class MappingTests {
 		Assert.Throws<ArgumentNullException>(() => (long) (LongKey) null);
 		Assert.Null((StringKey) " ");
 		Assert.Equal("n", ((StringKey) "n").Key);
+		Assert.True(LongKey.Get(5) == "5");
+		Assert.False((StringKey) " " == "n");
 		Assert.True(LongKey.Get(5).IsRootKey);
 		Assert.False(LongKey.Get(5, "Order", LongKey.Get(1, "Customer")).IsRootKey);
 	}
@@ -105,19 +115,26 @@ public class MappingTests {
 
 		var incomplete = products.BuildEntity(Db, new Product { Name = "pen", Stock = 3 });
 		Assert.Equal(Key.Types.PathElement.IdTypeOneofCase.None, incomplete.Key.Path.Single().IdTypeCase);
-		var entity = products.BuildEntity(Db, new Product { Id = 42, Name = "pen", Stock = 3 });
+		var norway = new Address { Country = new Country { Name = "NO" } };
+		var entity = products.BuildEntity(Db, new Product { Id = 42, Name = "pen", Stock = 3, Address = norway });
 		var product = products.BuildDomainObject(entity);
 		Assert.Equal((42L, "pen", 3), (product.Id, product.Name, product.Stock));
 		var child = products.BuildEntity(Db, new Product { Name = "pen" });
 		child.Key = new KeyFactory(Db.CreateKeyFactory("Shed").CreateKey(900), "Product").CreateKey(901);
 		Assert.Equal((901L, 901L), (products.BuildDomainObject(child).Id, products.GetDomainKey(child.Key)));
-		var sku = skus.BuildDomainObject(skus.BuildEntity(Db, new Sku { Code = "A-1", Name = "pen" }));
-		Assert.Equal(("A-1", "pen"), (sku.Code, sku.Name));
+		var made = new DateTime(2024, 5, 6, 7, 8, 9, DateTimeKind.Local);
+		var sku = skus.BuildDomainObject(skus.BuildEntity(Db, new Sku { Code = "A-1", Name = "pen", Made = made }));
+		Assert.Equal(("A-1", "pen", made.ToUniversalTime()), (sku.Code, sku.Name, sku.Made));
 		Assert.Equal("A-1", skus.GetDomainKey(skus.BuildKey(Db, "A-1")));
+		var blank = new Sku();
+		skus.SetDomainKey(blank, skus.BuildKey(Db, "A-2"));
+		Assert.Equal("A-2", blank.Code);
+		var parts = new DatastoreObjectBuilder<Part, long>();
+		Assert.Equal(7L, parts.BuildDomainObject(parts.BuildEntity(Db, new Part { Number = 7 })).Number);
 
 		var db = DatastoreDb.Create(Guid.NewGuid().ToString("N"), "", Connection.Client);
 		await db.InsertAsync(entity, products.BuildEntity(db, new Product { Name = "ink", Stock = 3 }));
-		var found = await db.RunQueryAsync(new Query("Product") { Filter = products.BuildFilter(new Product { Name = "pen", Stock = 3 }) });
+		var found = await db.RunQueryAsync(new Query("Product") { Filter = products.BuildFilter(new Product { Name = "pen", Stock = 3, Address = norway }) });
 		Assert.Equal(42L, products.GetDomainKey(found.Entities.Single().Key));
 		Assert.Equal("Name", DatastoreObjectBuilder<Product, long>.GetPropertyName(x => x.Name));
 	}

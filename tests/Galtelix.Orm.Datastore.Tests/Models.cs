@@ -19,6 +19,11 @@ public class Customer : IDomainModel {
 public class Address : IDomainModel {
 	public string City { get; set; }
 	public string Street { get; set; }
+	public Country Country { get; set; }
+}
+
+public class Country : IDomainModel {
+	public string Name { get; set; }
 }
 
 [Kind("Order")]
@@ -81,6 +86,13 @@ public class Product : IDomainModel {
 	public long Id { get; set; }
 	public string Name { get; set; }
 	public int Stock { get; set; }
+	public Address Address { get; set; }
+}
+
+[Kind("Part")]
+public class Part : IDomainModel {
+	[KindKey(false)]
+	public long Number { get; set; }
 }
 
 [Kind("Sku")]
@@ -88,6 +100,7 @@ public class Sku : IDomainModel {
 	[KindKey(false)]
 	public string Code { get; set; }
 	public string Name { get; set; }
+	public DateTime Made { get; set; }
 }
 
 public class CustomerRepository : DatastoreRepository<Customer, LongKey> {

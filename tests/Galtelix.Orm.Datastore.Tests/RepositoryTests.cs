@@ -182,7 +182,7 @@ public class RepositoryTests {
 	public async Task QueryEverythingReadsAllPagesAndFiltersOnlyBySetValuesAndNestedModels() {
 		var repository = Store.NewRepository();
 		await repository.InsertAsync(new[] {
-			new Customer { Name = "Ann", Age = 30, Active = true, Address = new Address { City = "Oslo", Street = "Main" } },
+			new Customer { Name = "Ann", Age = 30, Active = true, Address = new Address { City = "Oslo", Street = "Main", Country = new Country { Name = "NO" } } },
 			new Customer { Name = "Ann", Age = 0, Address = new Address { City = "Rome" } },
 			new Customer { Name = "Bob", Age = 30, Address = new Address { City = "Oslo" } }
 		});
@@ -192,6 +192,7 @@ public class RepositoryTests {
 		Assert.Equal(new[] { 0, 30 }, (await repository.QueryAsync(new Customer { Name = "Ann" }, DefaultNamespace)).Select(c => c.Age).OrderBy(a => a));
 		var inOslo = await repository.QueryAsync(new Customer { Address = new Address { City = "Oslo" } }, DefaultNamespace);
 		Assert.Equal(new[] { "Ann", "Bob" }, Names(inOslo));
+		Assert.Equal(new[] { "Ann" }, Names(await repository.QueryAsync(new Customer { Address = new Address { Country = new Country { Name = "NO" } } }, DefaultNamespace)));
 		Assert.Single(await repository.QueryAsync(new Customer { Name = "Ann" }, "other"));
 	}
 
