@@ -145,16 +145,16 @@ namespace Galtelix.Orm.Datastore
         return;
       }
 
-      var accesors = GetDomainKeyPropertyAccessors();
+      var accessors = GetDomainKeyPropertyAccessors();
       var idValue = GetDomainKey(key);
       // With overwriteDomainKey false an already set key is kept.
-      if (!Equals(accesors.Get(obj), default(TDomainKey))
+      if (!Equals(accessors.Get(obj), default(TDomainKey))
         && !overwriteDomainKey)
       {
         return;
       }
 
-      accesors.Set(obj, idValue);
+      accessors.Set(obj, idValue);
     }
     
     private Accessors GetDomainKeyPropertyAccessors()
@@ -184,7 +184,7 @@ namespace Galtelix.Orm.Datastore
       {
         var value = p.Value.Get(obj);
         
-        // Do not add properties that marked with Key (as discussed, entity keys parameter will be used instaed)
+        // Do not add properties that marked with Key (as discussed, entity keys parameter will be used instead)
         if(p.Key == _kindKeyInfo.KeyName)
           continue;         
 
@@ -315,17 +315,17 @@ namespace Galtelix.Orm.Datastore
     {
       object domainObj = FromEntity(entity, typeof(TDomain));
        
-      var accesors = GetDomainKeyPropertyAccessors();
+      var accessors = GetDomainKeyPropertyAccessors();
       // Get the id/name of the datastore entity
       if (typeof(TDomainKey) == typeof(long))
       {
         // It's a numeric key
-        accesors.Set(domainObj, entity.Key.Path.Last().Id);
+        accessors.Set(domainObj, entity.Key.Path.Last().Id);
       }
       else
       {
         // It's a string key
-        accesors.Set(domainObj, entity.Key.Path.Last().Name);
+        accessors.Set(domainObj, entity.Key.Path.Last().Name);
       }
 
       return domainObj as TDomain;
@@ -410,7 +410,7 @@ namespace Galtelix.Orm.Datastore
         if (value.EntityValue.Properties.ContainsKey("__InheritedType"))
         {
           var inheritedType = value.EntityValue.Properties["__InheritedType"].StringValue;
-          var type = _typesMetadataLoader.GetTypeMetadata(inheritedType);
+          var type = _typesMetadataLoader.GetInheritedType(inheritedType);
           return FromEntity(value.EntityValue, type);
         }
         else

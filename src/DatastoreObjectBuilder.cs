@@ -245,9 +245,9 @@ public class DatastoreObjectBuilder<TDomain> : DatastoreObjectBuilder, IDatastor
 		}else if(typeof(ICollection).IsAssignableFrom(t)) {
 			var collection = obj as ICollection;
 			result.ArrayValue = new Google.Cloud.Datastore.V1.ArrayValue();
-			var classMetdata = _typesMetadataLoader.GetTypeMetadata(t);
+			var classMetadata = _typesMetadataLoader.GetTypeMetadata(t);
 			// Items are added only when type metadata exists for the collection type.
-			if (classMetdata != null && collection != null) {
+			if (classMetadata != null && collection != null) {
 				foreach (var item in collection) {
 					result.ArrayValue.Values.Add(CreateValueFromObject(db, item));
 				}
@@ -347,8 +347,8 @@ public class DatastoreObjectBuilder<TDomain> : DatastoreObjectBuilder, IDatastor
 		if (value.ValueTypeCase == Google.Cloud.Datastore.V1.Value.ValueTypeOneofCase.EntityValue) {
 			if (value.EntityValue.Properties.ContainsKey("__InheritedType")) {
 				var inheritedType = value.EntityValue.Properties["__InheritedType"].StringValue;
-				var objectToCreate = _typesMetadataLoader.GetTypeMetadata(inheritedType);
-				return FromEntity(value.EntityValue, objectToCreate);
+				var typeToCreate = _typesMetadataLoader.GetInheritedType(inheritedType);
+				return FromEntity(value.EntityValue, typeToCreate);
 			}
 			return FromEntity(value.EntityValue, requestedType);
 		}

@@ -19,7 +19,7 @@ public class TypeMetadata {
 
 	/// <summary>
 	/// For a class that derives from another class, the name that
-	/// TypesMetadataBuilder.GetTypeMetadata(string) turns back into this type; empty otherwise.
+	/// TypesMetadataBuilder.GetInheritedType turns back into this type; empty otherwise.
 	/// </summary>
 	public string InheritedClassType { get; init; } = string.Empty;
 }

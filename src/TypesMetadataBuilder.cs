@@ -18,7 +18,7 @@ public class TypesMetadataBuilder {
 	/// <summary>
 	/// Turns an InheritedClassType name back into its type.
 	/// </summary>
-	public Type GetTypeMetadata(string inheritedClassType) => Type.GetType(inheritedClassType, throwOnError: true);
+	public Type GetInheritedType(string inheritedClassType) => Type.GetType(inheritedClassType, throwOnError: true);
 
 	public TypeMetadata GetTypeMetadata(Type type) {
 		lock(_cache) {
