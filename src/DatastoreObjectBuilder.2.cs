@@ -172,7 +172,7 @@ namespace Galtelix.Orm.Datastore
     public Entity BuildEntity(DatastoreDb db, TDomain obj)
     {
       var entity = ToEntity(obj);
-      entity.Key = this.GetKey(db, obj);
+      entity.Key = GetKey(db, obj);
       return entity;
     }
 
@@ -406,7 +406,7 @@ namespace Galtelix.Orm.Datastore
       }
       else if (value.ValueTypeCase == Value.ValueTypeOneofCase.EntityValue)
       { 
-        /// if it's an entity that stores inherited type, create the inherited type from the entity
+        // if it's an entity that stores inherited type, create the inherited type from the entity
         if (value.EntityValue.Properties.ContainsKey("__InheritedType"))
         {
           var inheritedType = value.EntityValue.Properties["__InheritedType"].StringValue;

@@ -14,7 +14,7 @@ public class DatastoreObjectBuilderFactory {
 	public DatastoreObjectBuilder<TDomain> Create<TDomain>() where TDomain : class, IDomainModel {
 		var type = typeof(TDomain);
 		if(_cache.Value.ContainsKey(type)) {
-			return (_cache.Value[type]) as DatastoreObjectBuilder <TDomain>;
+			return _cache.Value[type] as DatastoreObjectBuilder<TDomain>;
 		}
 		var result = new DatastoreObjectBuilder<TDomain>();
 		_cache.Value.Add(type, result);

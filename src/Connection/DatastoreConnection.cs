@@ -1,4 +1,3 @@
-using Galtelix.Orm.Datastore.Connection;
 using Google.Cloud.Datastore.V1;
 
 namespace Galtelix.Orm.Datastore.Connection
@@ -8,11 +7,6 @@ namespace Galtelix.Orm.Datastore.Connection
     /// </summary>
     public class DatastoreConnection: IDatastoreConnection
     {
-        public DatastoreConnection()
-        {
-
-        }
-
         public string ProjectId { get; set; }
 
         public DatastoreClient Client { get; set; }
