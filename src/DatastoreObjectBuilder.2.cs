@@ -482,12 +482,13 @@ namespace Galtelix.Orm.Datastore
           continue;
         }
         
+        var keyName = keyPrefix == null ? p.Key : $"{keyPrefix}.{p.Key}";
         // Only nested IDomainModel properties are flattened into dotted paths, e.g. Address.City;
         // other classes are compared as a whole embedded entity.
         if (p.Value.Type.GetInterfaces().Contains(typeof(IDomainModel)))
         {
           // inside complex filter => child must be also filtered
-          var childFilter = GetFiltersByObject(value, p.Value.Type, keyPrefix == null ? p.Key : $"{keyPrefix}.{p.Key}");
+          var childFilter = GetFiltersByObject(value, p.Value.Type, keyName);
           foreach (var f in childFilter)
           {
             // Add throws if two paths produce the same name.
@@ -496,7 +497,6 @@ namespace Galtelix.Orm.Datastore
           continue;
         }
 
-        var keyName = keyPrefix == null ? p.Key : $"{keyPrefix}.{p.Key}";
         filters.Add(keyName, CreateValueFromObject(value));
       }
 

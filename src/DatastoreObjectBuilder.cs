@@ -415,16 +415,16 @@ public class DatastoreObjectBuilder<TDomain> : DatastoreObjectBuilder, IDatastor
 				continue;
 			}
 
+			// ReSharper disable once MergeConditionalExpression
+			var finalKey = keyPrefix == null ? propInfo.Key : $"{keyPrefix}.{propInfo.Key}";
 			//Recurse that ant
 			if (propInfo.Value.Type.GetInterfaces().Contains(typeof(IDomainModel))) {
 				// Nested domain models add filters under the full dotted path, e.g. Address.Country.Name.
-				foreach (var v in GetFiltersByObject(db, value, propInfo.Value.Type, keyPrefix == null ? propInfo.Key : $"{keyPrefix}.{propInfo.Key}",
+				foreach (var v in GetFiltersByObject(db, value, propInfo.Value.Type, finalKey,
 				                                     includeEmptyValueTypesAsFilter)) {
 					result.Add(v.Key, v.Value);
 				}
 			} else {
-				// ReSharper disable once MergeConditionalExpression
-				var finalKey = keyPrefix == null ? propInfo.Key : $"{keyPrefix}.{propInfo.Key}";
 				// A duplicate name from nested models makes Add throw.
 				result.Add(finalKey, CreateValueFromObject(db, value, false));
 			}
